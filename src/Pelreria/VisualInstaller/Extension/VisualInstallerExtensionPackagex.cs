@@ -25,8 +25,29 @@ namespace Pelreria.VisualInstaller.Extension
         private SolutionEvents _solutionEvents;
         private DTEEvents _dteEvents;
 
+        static VisualInstallerExtensionPackagex()
+        {
+            Costura.AssemblyLoader.Attach();
+        }
+
         public VisualInstallerExtensionPackagex()
         {
+        }
+
+        /// <summary>
+        /// Visual Studio calls this when it sites the package. It registers the menu commands and
+        /// subscribes the handlers of Visual Studio's start and of an opened solution.
+        /// </summary>
+        protected override void Initialize()
+        {
+            base.Initialize();
+            var menuCommandService = GetBaseService(typeof(IMenuCommandService)) as OleMenuCommandService;
+            AddToolMenuItem(menuCommandService);
+            AddMenuItemToContextMenu(menuCommandService, AddUiProject, (int) PkgCmdIDList.cmdidMyCommand);
+            _dteEvents = DTE.Events.DTEEvents;
+            _dteEvents.OnStartupComplete += StartupComplete;
+            _solutionEvents = DTE.Events.SolutionEvents;
+            _solutionEvents.Opened += SolutionOpened;
         }
 
         /// <summary>
