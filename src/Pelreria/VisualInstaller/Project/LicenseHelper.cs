@@ -39,6 +39,7 @@ namespace Pelreria.VisualInstaller.Project
             var status = new Label { Text = licensee == null ? "Not licensed." : "Licensed to " + licensee + ".", AutoSize = true };
             var keyBox = new TextBox { Width = 400 };
             var activate = new Button { Text = "Activate", AutoSize = true };
+            var close = new Button { Text = "Close", AutoSize = true, DialogResult = DialogResult.Cancel };
             activate.Click += (s, e) =>
             {
                 var key = keyBox.Text.Trim();
@@ -54,8 +55,8 @@ namespace Pelreria.VisualInstaller.Project
                 status.Text = "Licensed to " + Licensee(key) + ".";
             };
             var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, Padding = new Padding(10) };
-            panel.Controls.AddRange(new Control[] { new Label { Text = "pelreria Visual Installer " + Defines.ProductVersion, AutoSize = true }, status, new Label { Text = "Licence key:", AutoSize = true }, keyBox, activate });
-            using (var form = new Form { Text = "pelreria Visual Installer", Width = 450, Height = 200 })
+            panel.Controls.AddRange(new Control[] { new Label { Text = "pelreria Visual Installer " + Defines.ProductVersion, AutoSize = true }, status, new Label { Text = "Licence key:", AutoSize = true }, keyBox, activate, close });
+            using (var form = new Form { Text = "pelreria Visual Installer", Width = 450, Height = 220, CancelButton = close })
             {
                 form.Controls.Add(panel);
                 form.ShowDialog();
