@@ -73,7 +73,7 @@ namespace VisualStudio
 
     public class Host : Microsoft.VisualStudio.OLE.Interop.IServiceProvider
     {
-        // The package's menu entries, as its menu resource names them.
+        // The package's menu entries, as its GuidList and PkgCmdIDList give them.
         public static readonly Guid ToolsCommandSet = new Guid("617590C3-31A2-4A49-881B-60CFD54AA655");
         public static readonly Guid ContextCommandSet = new Guid("2a72e4c8-f7d3-4dd9-93ec-c73dbb229a84");
         public const uint CommandId = 0x100;
