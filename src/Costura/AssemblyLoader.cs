@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Globalization;
@@ -17,7 +18,7 @@ namespace Costura
         /// This holds names that failed once, so repeated resolve requests for them return null
         /// without another resource lookup.
         /// </summary>
-        static readonly Dictionary<string, bool> nullCache = new Dictionary<string, bool>();
+        static readonly ConcurrentDictionary<string, bool> nullCache = new ConcurrentDictionary<string, bool>();
 		static readonly Dictionary<string, string> assemblyNames = new Dictionary<string, string>();
 		static readonly Dictionary<string, string> symbolNames = new Dictionary<string, string>();
 
@@ -199,7 +200,7 @@ namespace Costura
 			assembly = ReadFromEmbeddedResources(assemblyNames, symbolNames, name);
 			if (assembly == null)
 			{
-				nullCache.Add(assemblyName, true);
+				nullCache.TryAdd(assemblyName, true);
 			}
 			return assembly;
         }

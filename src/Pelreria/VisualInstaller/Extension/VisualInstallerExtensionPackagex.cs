@@ -113,7 +113,7 @@ namespace Pelreria.VisualInstaller.Extension
                 // These strings are positional, so they must follow the parameter order of
                 // UpdateAvailableLocalizationStrings.
                 var localization = new UpdateAvailableLocalizationStrings("pelreria Visual Installer - Update", "Visual Installer update", "A newer version of Visual Installer is available", "Update now!", "Remind me later", "Update information:", "Never remind me for this version");
-                CheckForUpdate.Check("http://downloads.example/software/VisualInstaller/updateinfo.xml", localization, Defines.BaseUserRegistryPath);
+                CheckForUpdate.Check("https://downloads.example/software/VisualInstaller/updateinfo.xml", localization, Defines.BaseUserRegistryPath);
             }
             catch (Exception ex)
             {
