@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using EnvDTE;
 using EnvDTE80;
 using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
 using Pelreria.VisualInstaller.Project;
 using Pelreria.VisualInstaller.Project.Logger;
 using Pelreria.VisualInstaller.UpdateCheck;
@@ -19,7 +20,7 @@ namespace Pelreria.VisualInstaller.Extension
     [ProvideMenuResource("Menus.ctmenu", 1)]
     [Guid(GuidList.guidVisualInstallerExtPkgString)]
     [InstalledProductRegistration("#110", "#112", "1.0", IconResourceID = 400)]
-    [ProvideAutoLoad("{0xadfc4e64, 0x0397, 0x11d1, {0x9f, 0x4e, 0x00, 0xa0, 0xc9, 0x11, 0x00, 0x4f}}")]
+    [ProvideAutoLoad(UIContextGuids80.NoSolution)]
     public sealed class VisualInstallerExtensionPackagex : Package
     {
         private SolutionEvents _solutionEvents;
