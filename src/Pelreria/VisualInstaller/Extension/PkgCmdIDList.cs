@@ -4,7 +4,7 @@ namespace Pelreria.VisualInstaller.Extension
 {
     static class PkgCmdIDList
     {
-        public const uint cmdidMyCommand = 0x100;
+        public const uint cmdidAddUiProject = 0x100;
 
         /// <summary>
         /// This is paired with the tools command-set GUID, so sharing 0x100 causes no clash.

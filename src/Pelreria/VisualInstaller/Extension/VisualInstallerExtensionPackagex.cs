@@ -44,7 +44,7 @@ namespace Pelreria.VisualInstaller.Extension
             base.Initialize();
             var menuCommandService = GetBaseService(typeof(IMenuCommandService)) as OleMenuCommandService;
             AddToolMenuItem(menuCommandService);
-            AddMenuItemToContextMenu(menuCommandService, AddUiProject, (int) PkgCmdIDList.cmdidMyCommand);
+            AddMenuItemToContextMenu(menuCommandService, AddUiProject, (int) PkgCmdIDList.cmdidAddUiProject);
             _dteEvents = DTE.Events.DTEEvents;
             _dteEvents.OnStartupComplete += StartupComplete;
             _solutionEvents = DTE.Events.SolutionEvents;
