@@ -105,12 +105,12 @@ namespace Costura
 
         private static void CopyTo(Stream source, Stream destination)
         {
-            var array = new byte[81920];
+            var buffer = new byte[81920];
             int count;
             // Read returns 0 only at the end of the stream.
-            while ((count = source.Read(array, 0, array.Length)) != 0)
+            while ((count = source.Read(buffer, 0, buffer.Length)) != 0)
             {
-                destination.Write(array, 0, count);
+                destination.Write(buffer, 0, count);
             }
         }
 
@@ -156,26 +156,26 @@ namespace Costura
 		{
 			// Example: "System.Windows.Interactivity.resources" with culture "de" becomes
 			// "de.system.windows.interactivity.resources".
-			string text = requestedAssemblyName.Name.ToLowerInvariant();
+			string name = requestedAssemblyName.Name.ToLowerInvariant();
 			if (requestedAssemblyName.CultureInfo != null && !string.IsNullOrEmpty(requestedAssemblyName.CultureInfo.Name))
 			{
-				text = string.Format("{0}.{1}", requestedAssemblyName.CultureInfo.Name, text);
+				name = string.Format("{0}.{1}", requestedAssemblyName.CultureInfo.Name, name);
 			}
 			byte[] assemblyData;
-			using (var stream = LoadStream(assemblyNames, text))
+			using (var assemblyStream = LoadStream(assemblyNames, name))
 			{
-				if (stream == null)
+				if (assemblyStream == null)
 				{
 					return null;
 				}
-				assemblyData = ReadStream(stream);
+				assemblyData = ReadStream(assemblyStream);
 			}
 			// Symbols are optional. Without them, only the assembly bytes are loaded.
-			using (var stream2 = LoadStream(symbolNames, text))
+			using (var symbolStream = LoadStream(symbolNames, name))
 			{
-				if (stream2 != null)
+				if (symbolStream != null)
 				{
-					var symbolData = ReadStream(stream2);
+					var symbolData = ReadStream(symbolStream);
 					return Assembly.Load(assemblyData, symbolData);
 				}
 			}
