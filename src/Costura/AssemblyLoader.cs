@@ -64,8 +64,7 @@ namespace Costura
         /// </summary>
         public static void Attach()
         {
-            AppDomain currentDomain = AppDomain.CurrentDomain;
-            currentDomain.AssemblyResolve += (s, e) => ResolveAssembly(e.Name);
+            AppDomain.CurrentDomain.AssemblyResolve += (s, e) => ResolveAssembly(e.Name);
         }
 
         /// <summary>
@@ -87,10 +86,7 @@ namespace Costura
         /// </summary>
         private static Assembly ReadExistingAssembly(AssemblyName name)
         {
-            AppDomain currentDomain = AppDomain.CurrentDomain;
-            var assemblies = currentDomain.GetAssemblies();
-
-            foreach (var assembly in assemblies)
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
                 var assemblyName = assembly.GetName();
 
@@ -175,8 +171,7 @@ namespace Costura
 			{
 				if (symbolStream != null)
 				{
-					var symbolData = ReadStream(symbolStream);
-					return Assembly.Load(assemblyData, symbolData);
+					return Assembly.Load(assemblyData, ReadStream(symbolStream));
 				}
 			}
 			return Assembly.Load(assemblyData);
